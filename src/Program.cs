@@ -92,8 +92,8 @@ namespace GenerateStaticFiles
 
             #region "plugins"
             // Path.Combine returns directoryIn unchanged when it is rooted, so relative paths
-            // resolve against the tool's own folder, not the current directory.
-            string assemblyLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, directoryIn);
+            // resolve against the current directory, as they do elsewhere.
+            string assemblyLocation = Path.Combine(Environment.CurrentDirectory, directoryIn);
             var moduleCatalog = new DirectoryCatalog(assemblyLocation, "Fendaza.TSI.Plugins*.dll");
             // Each plugin assembly is listed once, however many parts it exports.
             var assemblies = moduleCatalog.Parts

@@ -66,11 +66,11 @@ namespace GenerateStaticFiles
 
             #region "Base"
             Console.WriteLine(String.Empty);
-            var executingAssembly = Assembly.LoadFrom(string.Format(@"{0}\Cityway.TSI.Base.dll", directoryIn));
-            var resourceNames = executingAssembly.GetManifestResourceNames();
+            var baseAssembly = Assembly.LoadFrom(string.Format(@"{0}\Cityway.TSI.Base.dll", directoryIn));
+            var resourceNames = baseAssembly.GetManifestResourceNames();
 
 
-            Extract(executingAssembly, @"Fendaza.TSI.Base.Scripts.bundle.min.js", directoryOut, "Base-" + ticks + ".js");
+            Extract(baseAssembly, @"Fendaza.TSI.Base.Scripts.bundle.min.js", directoryOut, "Base-" + ticks + ".js");
 
             foreach (var resourceName in resourceNames)
             {
@@ -78,13 +78,13 @@ namespace GenerateStaticFiles
                 {
                     var name = resourceName.Replace("Fendaza.TSI.Base.Scripts.", string.Empty).Replace(".min.js", "-" + ticks + ".js");
                     name = "Base-" + name;
-                    Extract(executingAssembly, resourceName, directoryOutFile, name);
+                    Extract(baseAssembly, resourceName, directoryOutFile, name);
 
                     // Each script is written twice: a ticks-stamped copy and an unstamped ".js"
                     // copy, both into the File folder.
                     name = resourceName.Replace("Fendaza.TSI.Base.Scripts.", string.Empty).Replace(".min.js", ".js");
                     name = "Base-" + name;
-                    Extract(executingAssembly, resourceName, directoryOutFile, name);
+                    Extract(baseAssembly, resourceName, directoryOutFile, name);
                 }
             }
             #endregion

@@ -238,17 +238,17 @@ namespace GenerateStaticFiles
             }
         }
 
-        private static void Extract(Assembly assembly, string file, string outDirectory, string resourceName)
+        private static void Extract(Assembly assembly, string resourceName, string outDirectory, string fileName)
         {
 
             // GetManifestResourceStream returns null for an unknown name, which makes the
             // BinaryReader constructor throw.
-            using (Stream resFilestream = assembly.GetManifestResourceStream(file))
+            using (Stream resFilestream = assembly.GetManifestResourceStream(resourceName))
             {
                 using (BinaryReader binaryReader = new BinaryReader(resFilestream))
                 {
                     // FileMode.Create truncates any existing file of the same name.
-                    using (var fs = new FileStream(outDirectory + @"\" + resourceName, FileMode.Create))
+                    using (var fs = new FileStream(outDirectory + @"\" + fileName, FileMode.Create))
                     {
                         using (BinaryWriter binaryWriter = new BinaryWriter(fs))
                         {

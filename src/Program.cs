@@ -176,18 +176,18 @@ namespace GenerateStaticFiles
         private static void CopyFiles(string directory, string extension, string newExtension, string directoryDest = null)
         {
             var directoryInfo = new DirectoryInfo(directory);
-            var scripts = directoryInfo.GetFiles("*" + extension);
+            var files = directoryInfo.GetFiles("*" + extension);
             if (string.IsNullOrEmpty(directoryDest))
             {
                 directoryDest = directory;
             }
-            foreach (var a in scripts)
+            foreach (var file in files)
             {
                 // Replace removes every occurrence of the extension in the name, not just the
                 // suffix; for example "a.min.js" becomes "a-<ticks>.js".
-                string fileName = a.Name.Replace(extension, string.Empty) + newExtension;
+                string fileName = file.Name.Replace(extension, string.Empty) + newExtension;
                 // Existing stamped copies are overwritten.
-                File.Copy(directory + "\\" + a.Name, directoryDest + "\\" + fileName, true);
+                File.Copy(directory + "\\" + file.Name, directoryDest + "\\" + fileName, true);
             }
             var directoryInfos = directoryInfo.GetDirectories();
             foreach (var info in directoryInfos)
@@ -205,10 +205,10 @@ namespace GenerateStaticFiles
         private static void DeleteFiles(string directory, string extension)
         {
             var directoryInfo = new DirectoryInfo(directory);
-            var scripts = directoryInfo.GetFiles("*" + extension);
-            foreach (var a in scripts)
+            var files = directoryInfo.GetFiles("*" + extension);
+            foreach (var file in files)
             {
-                a.Delete();
+                file.Delete();
             }
             var directoryInfos = directoryInfo.GetDirectories();
             foreach (var info in directoryInfos)

@@ -104,9 +104,9 @@ namespace GenerateStaticFiles
             {
                 // The plugin name is the last dot-separated segment of the simple assembly name,
                 // for example "Fendaza.TSI.Plugins.Map" gives "Map".
-                var assemblyAsString = assembly.FullName.Split(',');
-                var ensemble = assemblyAsString[0].Split('.');
-                var pluginName = ensemble.Last();
+                var fullNameParts = assembly.FullName.Split(',');
+                var nameSegments = fullNameParts[0].Split('.');
+                var pluginName = nameSegments.Last();
 
                 var resources = assembly.GetManifestResourceNames();
 
